@@ -1,0 +1,9 @@
+namespace ZalriTra.Caldavio
+{
+    internal class SetupWorkability
+    {
+        public SetupWorkability()
+        {
+        }
+    }
+}

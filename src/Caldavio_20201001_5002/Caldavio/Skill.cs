@@ -1,0 +1,23 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace ZalriTra.Caldavio
+{
+    class Skill
+    {
+        internal Resource EquivalentResource { get; }
+        internal ICollection<AlternativeResource> Alternatives { get; }
+
+        internal Skill(Resource equivalentResource, ICollection<AlternativeResource> alternatives)
+        {
+            EquivalentResource = equivalentResource;
+            Alternatives = alternatives;
+        }
+
+        public override string ToString()
+        {
+            return EquivalentResource.ToString() + "/"
+                + Alternatives.Select(alt => alt.ToString()).Aggregate((x, y) => x + "/" + y);
+        }
+    }
+}
