@@ -282,7 +282,7 @@ namespace ZalriTra.Caldavio
             if (this.LimitType == LimitType.TimeLimited && alternatives.Any())
             {
                 SetAlternativeRequirements(scheduler.TimeRange, alternatives.First());
-                if (this.OverloadPlacement == OverloadPlacement.Immediate)
+                if (this.OverloadPlacement == OverloadPlacement.OverloadInitial)
                 {
                     if (IsForward)
                     {
@@ -670,7 +670,7 @@ namespace ZalriTra.Caldavio
 
             if (limitType == LimitType.TimeLimited)
             {
-                if (this.OverloadPlacement == OverloadPlacement.Immediate)
+                if (this.OverloadPlacement == OverloadPlacement.OverloadInitial)
                 {
                     return new Placement(true, start, start + DuIndex, null);
                 }
@@ -985,7 +985,7 @@ namespace ZalriTra.Caldavio
                 ScheduledStart = this.TimeRange.ConvIndex2Date(at + offset + breakOffset + 1, StartEnd.Start);
             }
 
-            Status = overloaded ? ScheduleStatus.Overloaded : ScheduleStatus.Placed;
+            Status = overloaded ? ScheduleStatus.PlacedWithOverload : ScheduleStatus.PlacedWithoutOverload;
             foreach (Consumption consumption in Consumptions.Where(c => c.Resource.Equals(workContentsRequirement.Resource)))
             {
                 DateTime consumedAt = this.TimeRange.ConvIndex2Date(consumption.Index, StartEnd.Start).Value.Add(this.TimeRange.TimeUnits2TimeSpan(-consumption.BreakOffset));
@@ -1086,7 +1086,7 @@ namespace ZalriTra.Caldavio
             {
                 ScheduledFinish = this.TimeRange.ConvIndex2Date(at + duIndex + breakOffset - 1, StartEnd.End);
             }
-            Status = overloaded ? ScheduleStatus.Overloaded : ScheduleStatus.Placed;
+            Status = overloaded ? ScheduleStatus.PlacedWithOverload : ScheduleStatus.PlacedWithoutOverload;
             AdjustSplit(workedOffsets);
             return true;
         }
@@ -1150,7 +1150,7 @@ namespace ZalriTra.Caldavio
             {
                 ScheduledStart = this.TimeRange.ConvIndex2Date(at - duIndex + breakOffset, StartEnd.Start);
             }
-            Status = overloaded ? ScheduleStatus.Overloaded : ScheduleStatus.Placed;
+            Status = overloaded ? ScheduleStatus.PlacedWithOverload : ScheduleStatus.PlacedWithoutOverload;
             AdjustSplit(workedOffsets);
             return true;
         }

@@ -16,10 +16,22 @@ namespace ZalriTra.Caldavio
         SS
     }
 
+    public enum ConstraintStatus
+    {
+        Normal = 0,
+        Dangling,
+        Loop,
+        DurationIncomplete,
+        MaximumDurationExceeded,
+        MaximumDurationIgnored
+    }
+
     public enum Direction
     {
         Forward = 0,
         Backward,
+        ForwardConserved,
+        BackwardConserved,
         NoDirection = 9
     }
 

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using ZalriTra.Caldavio.Exceptions;
-using static ZalriTra.Caldavio.CommonUtility;
 
 namespace ZalriTra.Caldavio {
     /// <summary>

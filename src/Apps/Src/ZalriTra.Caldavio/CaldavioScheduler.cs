@@ -116,6 +116,7 @@ namespace ZalriTra.Caldavio
 
                 if (!License.HasValidLicense())
                 {
+                    License = null;
                     throw new LicenseException();
                 }
             }

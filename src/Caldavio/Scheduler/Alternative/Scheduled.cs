@@ -171,7 +171,7 @@ namespace ZalriTra.Caldavio
                             IsPlaceableWithoutAbortion(i, start);
                 }
 
-                var at = OverloadPlacement == OverloadPlacement.Earliest ? (IsForward ? start : end) : BestIndex;
+                var at = OverloadPlacement == OverloadPlacement.OverloadInitial ? (IsForward ? start : end) : BestIndex;
                 return new Placement(!isAlternative, at);
             }
             return null;
@@ -215,7 +215,7 @@ namespace ZalriTra.Caldavio
                     var consumptions = new List<Consumption>();
                     if (Breakables.Any(req => !req.IsWorkabilityAdequate(index, offset, breakOffset, Duration, consumptions: consumptions)))
                     {
-                        consumptions.ForEach(cns => cns.ReturnResource());
+                        consumptions.ForEach(cns => cns.ReturnResource(false));
                         breakOffset--;
                         if (index + offset + breakOffset < 0) return null;
                     }
@@ -312,7 +312,7 @@ namespace ZalriTra.Caldavio
             var consumptions = new List<Consumption>();
             if (Breakables.Where(req => req.Resource.ResType != ResourceType.Calendar).Any(req => !req.IsWorkabilityAdequate(index, offset, breakOffset, Duration, consumptions)))
             {
-                consumptions.ForEach(cns => cns.ReturnResource());
+                consumptions.ForEach(cns => cns.ReturnResource(false));
                 return BreakType.ResourceBreak;
             }
 
@@ -331,7 +331,7 @@ namespace ZalriTra.Caldavio
             var consumptions = new List<Consumption>();
             if (Breakables.Where(req => req.Resource.ResType != ResourceType.Calendar).Any(req => !req.IsWorkabilityAdequate(index - DuIndex, offset + DuIndex - 1, breakOffset, Duration, consumptions)))
             {
-                consumptions.ForEach(cns => cns.ReturnResource());
+                consumptions.ForEach(cns => cns.ReturnResource(false));
                 return BreakType.ResourceBreak;
             }
             consumptions.ForEach(cns => Consumptions.Add(cns));

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using static ZalriTra.Caldavio.EntityUtility;
 
 namespace ZalriTra.Caldavio.Exceptions {
 
