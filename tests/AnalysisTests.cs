@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+using static ZalriTra.Caldavio.Tests.TestModel;
+
+namespace ZalriTra.Caldavio.Tests
+{
+    public class AnalysisTests
+    {
+        [Fact]
+        public void LoopCheckReportsDanglingAndLoopingConstraints()
+        {
+            var scheduler = Scheduler();
+            Activity a = Activity(1), b = Activity(1), outside = Activity(1);
+            scheduler.SetActivities(new List<Activity> { a, b });
+            scheduler.SetConstraints(new List<Constraint> { new Constraint(a, outside), new Constraint(a, b), new Constraint(b, a) });
+
+            Assert.False(scheduler.LoopCheck());
+            Assert.Equal(new[] { ConstraintStatus.Dangling, ConstraintStatus.Loop, ConstraintStatus.Loop },
+                scheduler.AnalyzedConstraints.Select(con => con.Status));
+            Assert.Equal(2, scheduler.AnalyzedActivities.Count);
+        }
+
+        [Fact]
+        public void LoopCheckGivesDirectionsOfACleanNetwork()
+        {
+            var scheduler = Scheduler();
+            Activity p = Activity(1), q = Activity(1), r = Activity(1), s = Activity(1);
+            q.Direction = r.Direction = Direction.Backward;
+            scheduler.SetActivities(new List<Activity> { p, q, r, s });
+            scheduler.SetConstraints(new List<Constraint> { new Constraint(p, q), new Constraint(r, s) });
+
+            Assert.True(scheduler.LoopCheck());
+            var directions = scheduler.AnalyzedActivities.ToDictionary(ana => ana.BaseActivity, ana => ana.AnalyzedDirection);
+            // a backward activity after a forward one is analysed forward; a backward one without predecessors stays backward
+            Assert.Equal(Direction.Forward, directions[q]);
+            Assert.Equal(Direction.Backward, directions[r]);
+            Assert.Equal(Direction.Forward, directions[s]);
+            var constraints = scheduler.AnalyzedConstraints.ToDictionary(con => con.BaseConstraint.PrecedingActivity, con => con.Direction);
+            Assert.Equal(Direction.Forward, constraints[p]);
+            Assert.Equal(Direction.ForwardConserved, constraints[r]);
+        }
+
+        [Fact]
+        public void AnalyzeGivesEarlyAndLateDatesAndFloatsOnAWorkCalendar()
+        {
+            var scheduler = Scheduler();
+            var calendar = WorkCalendar(scheduler);
+            Activity a = Activity(4, Level(calendar, 1, Breakability.Breakable)), b = Activity(6, Level(calendar, 1, Breakability.Breakable));
+            scheduler.SetActivities(new List<Activity> { a, b });
+            scheduler.SetConstraints(new List<Constraint> { new Constraint(a, b) { Duration = TimeSpan.FromHours(2) } });
+            Assert.True(scheduler.LoopCheck());
+
+            scheduler.Analyze(Monday);
+
+            var analyzed = scheduler.AnalyzedActivities.ToDictionary(ana => ana.BaseActivity);
+            // a: Mon 8:00-12:00; the lag of 2 h; b: Mon 14:00-17:00 and Tue 8:00-11:00
+            AssertDates(analyzed[a], At(0, 8), At(0, 12), At(1, 14), At(2, 9));
+            AssertDates(analyzed[b], At(0, 14), At(1, 11), At(2, 11), At(2, 17));
+            // b's late finish is the last working hour before the end of the grid (Thu 0:00): 15 working hours of float
+            Assert.Equal(TimeSpan.FromHours(15), analyzed[a].TotalFloat);
+            Assert.Equal(TimeSpan.FromHours(15), analyzed[b].TotalFloat);
+            Assert.Equal(TimeSpan.Zero, analyzed[a].FreeFloat);
+            Assert.Equal(TimeSpan.FromHours(15), analyzed[b].FreeFloat);
+        }
+
+        private static void AssertDates(AnalyzedActivity analyzed, DateTime earlyStart, DateTime earlyFinish, DateTime lateStart, DateTime lateFinish)
+        {
+            Assert.Equal(earlyStart, analyzed.EarlyStart);
+            Assert.Equal(earlyFinish, analyzed.EarlyFinish);
+            Assert.Equal(lateStart, analyzed.LateStart);
+            Assert.Equal(lateFinish, analyzed.LateFinish);
+        }
+    }
+}

@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+using static ZalriTra.Caldavio.Tests.TestModel;
+
+namespace ZalriTra.Caldavio.Tests
+{
+    public class ScheduleTests
+    {
+        private static CaldavioScheduler Run(CaldavioScheduler scheduler, IList<Resource> resources, params Activity[] activities)
+            => Run(scheduler, null, resources, activities);
+
+        private static CaldavioScheduler Run(CaldavioScheduler scheduler, Comparison<AnalyzedActivity> comparison, IList<Resource> resources, params Activity[] activities)
+        {
+            scheduler.SetResources(resources);
+            scheduler.SetActivities(activities.ToList());
+            scheduler.SetConstraints(new List<Constraint>());
+            Assert.True(scheduler.LoopCheck());
+            scheduler.Analyze(Monday);
+            scheduler.Schedule(comparison);
+            return scheduler;
+        }
+
+        internal static ScheduledActivity Scheduled(CaldavioScheduler scheduler, Activity activity)
+            => scheduler.ScheduledActivities.Single(sca => sca.BaseActivity.BaseActivity == activity);
+
+        [Fact]
+        public void ActivitiesOnACapacityOneMachineFollowEachOtherAroundAFixedOne()
+        {
+            var scheduler = Scheduler();
+            var machine = Resource(scheduler, ResourceType.Recurring, 1);
+            Activity fixedOne = Activity(2, Level(machine, 1)), shortOne = Activity(3, Level(machine, 1)), longOne = Activity(6, Level(machine, 1));
+            fixedOne.CompulsoryStart = At(0, 5);
+
+            Run(scheduler, new List<Resource> { machine }, shortOne, longOne, fixedOne);
+
+            // the fixed activity keeps 5:00; the long one (less float) comes next and cannot fit before it
+            AssertPlaced(Scheduled(scheduler, fixedOne), At(0, 5), At(0, 7));
+            AssertPlaced(Scheduled(scheduler, longOne), At(0, 7), At(0, 13));
+            AssertPlaced(Scheduled(scheduler, shortOne), At(0, 0), At(0, 3));
+        }
+
+        [Fact]
+        public void AConsumableResourceThatRunsOutLeavesTheLastActivityUnplaced()
+        {
+            var scheduler = Scheduler();
+            var stock = Resource(scheduler, ResourceType.Consumable, 5);
+            Activity first = Activity(1, Level(stock, 2)), second = Activity(1, Level(stock, 2)), third = Activity(1, Level(stock, 2));
+            first.Priority = 1;
+            second.Priority = 2;
+            third.Priority = 3;
+
+            Run(scheduler, (x, y) => x.BaseActivity.Priority.CompareTo(y.BaseActivity.Priority), new List<Resource> { stock }, third, second, first);
+
+            AssertPlaced(Scheduled(scheduler, first), At(0, 0), At(0, 1));
+            AssertPlaced(Scheduled(scheduler, second), At(0, 0), At(0, 1));
+            Assert.Equal(ScheduleStatus.PlacementFailed, Scheduled(scheduler, third).Status);
+            Assert.Null(Scheduled(scheduler, third).ScheduledStart);
+            Assert.Equal(1m, stock.Workability.GetQty(At(2, 0)));
+        }
+
+        [Fact]
+        public void ABackwardActivityIsPlacedAgainstItsTargetFinish()
+        {
+            var scheduler = Scheduler();
+            var machine = Resource(scheduler, ResourceType.Recurring, 1);
+            Activity backward = Activity(2, Level(machine, 1)), fixedOne = Activity(2, Level(machine, 1));
+            backward.Direction = Direction.Backward;
+            backward.TargetFinishLate = At(0, 12);
+            fixedOne.CompulsoryStart = At(0, 10);
+
+            Run(scheduler, new List<Resource> { machine }, backward, fixedOne);
+
+            AssertPlaced(Scheduled(scheduler, backward), At(0, 8), At(0, 10));
+        }
+
+        [Theory]
+        [InlineData(OverloadPlacement.OverloadMinimum, 2)]
+        [InlineData(OverloadPlacement.OverloadInitial, 0)]
+        public void TimeLimitedActivityThatCannotFitIsPlacedWithOverload(OverloadPlacement overloadPlacement, int startHour)
+        {
+            var scheduler = Scheduler();
+            var machine = Resource(scheduler, ResourceType.Recurring, 1);
+            Activity fixedOne = Activity(4, Level(machine, 1)), limited = Activity(4, Level(machine, 1));
+            fixedOne.CompulsoryStart = At(0, 0);
+            limited.LimitType = LimitType.TimeLimited;
+            limited.OverloadPlacement = overloadPlacement;
+            limited.TargetFinishLate = At(0, 6);
+
+            Run(scheduler, new List<Resource> { machine }, fixedOne, limited);
+
+            // OverloadMinimum: the placement before the target finish with the least overload; OverloadInitial: the earliest
+            var scheduled = Scheduled(scheduler, limited);
+            Assert.Equal(ScheduleStatus.PlacedWithOverload, scheduled.Status);
+            Assert.Equal(At(0, startHour), scheduled.ScheduledStart);
+            Assert.Equal(At(0, startHour + 4), scheduled.ScheduledFinish);
+        }
+
+        internal static void AssertPlaced(ScheduledActivity scheduled, DateTime start, DateTime finish)
+        {
+            Assert.Equal(ScheduleStatus.PlacedWithoutOverload, scheduled.Status);
+            Assert.Equal(start, scheduled.ScheduledStart);
+            Assert.Equal(finish, scheduled.ScheduledFinish);
+        }
+    }
+}
