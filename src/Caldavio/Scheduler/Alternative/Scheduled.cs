@@ -567,7 +567,7 @@ namespace ZalriTra.Caldavio
                 }
                 else
                 {
-                    haveOverLoad |= Requirements.Count(GetResourceCheckFunction(at, offset, breakOffset, Duration, Consumptions)) > 0;
+                    haveOverLoad |= Unbreakables.Count(GetResourceCheckFunction(at, offset, breakOffset, Duration, Consumptions)) > 0;
                     offset--;
                 }
             }
@@ -587,7 +587,7 @@ namespace ZalriTra.Caldavio
                     if (offset == 0)
                         ScheduledStart = TimeRange.ConvIndex2Date(at + breakOffset, StartEnd.Start);
 
-                    haveOverLoad |= Requirements.Count(GetResourceCheckFunction(at, offset, breakOffset, Duration, Consumptions)) > 0;
+                    haveOverLoad |= Unbreakables.Count(GetResourceCheckFunction(at, offset, breakOffset, Duration, Consumptions)) > 0;
 
                     if (offset == duIndex)
                         ScheduledFinish = TimeRange.ConvIndex2Date(at + offset + breakOffset - 1, StartEnd.End);
@@ -620,7 +620,7 @@ namespace ZalriTra.Caldavio
                 }
                 else
                 {
-                    haveOverLoad |= Requirements.Count(GetResourceCheckFunction(at - duIndex, offset + duIndex, breakOffset, Duration, Consumptions)) > 0;
+                    haveOverLoad |= Unbreakables.Count(GetResourceCheckFunction(at - duIndex, offset + duIndex, breakOffset, Duration, Consumptions)) > 0;
                     offset++;
                 }
             }
@@ -640,7 +640,7 @@ namespace ZalriTra.Caldavio
                     if (offset == -1)
                         ScheduledFinish = TimeRange.ConvIndex2Date(at + breakOffset - 1, StartEnd.End);
 
-                    haveOverLoad |= Requirements.Count(GetResourceCheckFunction(at - duIndex, offset + duIndex, breakOffset, Duration, Consumptions)) > 0;
+                    haveOverLoad |= Unbreakables.Count(GetResourceCheckFunction(at - duIndex, offset + duIndex, breakOffset, Duration, Consumptions)) > 0;
 
                     if (offset == -duIndex)
                         ScheduledStart = TimeRange.ConvIndex2Date(at - duIndex + breakOffset, StartEnd.Start);
