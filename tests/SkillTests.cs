@@ -68,5 +68,62 @@ namespace ZalriTra.Caldavio.Tests
             Assert.Contains(welder2, resources);
             Assert.Contains(crane, resources);
         }
+
+        [Theory]
+        [InlineData(ResourceType.Skill, 0)]
+        [InlineData(ResourceType.EqualizedSkill, 1)]
+        public void AnEqualizedSkillSpreadsTheLoadOverItsAlternatives(ResourceType skillType, int chosenForSecond)
+        {
+            var scheduler = Scheduler();
+            Resource first = Resource(scheduler, ResourceType.Recurring, 2), second = Resource(scheduler, ResourceType.Recurring, 2);
+            var skill = new Resource(skillType, 0m, new Workability(scheduler));
+            scheduler.SetSkills(new List<Skill> { new Skill(skill, new List<AlternativeResource> { new AlternativeResource(first, 1), new AlternativeResource(second, 2) }) });
+            Activity one = Activity(2, Level(skill, 1)), other = Activity(2, Level(skill, 1));
+            one.AlternativePattern = other.AlternativePattern = AlternativePattern.AlternativeDelay;
+            scheduler.SetResources(new List<Resource> { first, second, skill });
+            scheduler.SetActivities(new List<Activity> { one, other });
+            scheduler.SetConstraints(new List<Constraint>());
+            scheduler.LoopCheck();
+            scheduler.Analyze(Monday);
+
+            scheduler.Schedule();
+
+            // both alternatives can take both activities at 0:00; equalizing prefers the one with the lesser load so far
+            var chosen = scheduler.ScheduledActivities.OrderBy(sca => sca.BaseActivity.ScheduleOrder).Select(sca => Assert.Single(sca.Requirements).Resource).ToList();
+            Assert.Equal(new[] { first, new[] { first, second }[chosenForSecond] }, chosen);
+        }
+
+        [Theory]
+        [InlineData(AlternativeGroupType.Linked, 1, 2)]
+        [InlineData(AlternativeGroupType.Exclusive, 0, 5)]
+        public void AnAlternativeGroupLinksOrExcludesTheFirstChoice(AlternativeGroupType groupType, int chosenForSecond, int secondStartHour)
+        {
+            var scheduler = Scheduler();
+            Resource first = Resource(scheduler, ResourceType.Recurring, 1), second = Resource(scheduler, ResourceType.Recurring, 1);
+            var skill = new Resource(ResourceType.Skill, 0m, new Workability(scheduler));
+            scheduler.SetSkills(new List<Skill> { new Skill(skill, new List<AlternativeResource> { new AlternativeResource(first, 1), new AlternativeResource(second, 2) }) });
+            var group = new AlternativeGroup("group", groupType);
+            scheduler.AlternativeGroupDictionary = new Dictionary<object, AlternativeGroupCriteria> { { "group", new AlternativeGroupCriteria(new List<Resource> { first, second }) } };
+            Activity busy = Activity(5, Level(first, 1)), one = Activity(2, GroupRequirement(skill, group)), other = Activity(2, GroupRequirement(skill, group));
+            busy.CompulsoryStart = At(0, 0);
+            one.AlternativePattern = other.AlternativePattern = AlternativePattern.AlternativeDelay;
+            scheduler.SetResources(new List<Resource> { first, second, skill });
+            scheduler.SetActivities(new List<Activity> { busy, one, other });
+            scheduler.SetConstraints(new List<Constraint>());
+            scheduler.LoopCheck();
+            scheduler.Analyze(Monday);
+
+            scheduler.Schedule();
+
+            // the first of the two takes the second resource (the first is busy until 5:00); Linked keeps it for the other, Exclusive takes it away
+            var ordered = scheduler.ScheduledActivities.Where(sca => sca.BaseActivity.BaseActivity != busy).OrderBy(sca => sca.BaseActivity.ScheduleOrder).ToList();
+            AssertPlaced(ordered[0], At(0, 0), At(0, 2));
+            Assert.Equal(second, Assert.Single(ordered[0].Requirements).Resource);
+            AssertPlaced(ordered[1], At(0, secondStartHour), At(0, secondStartHour + 2));
+            Assert.Equal(new[] { first, second }[chosenForSecond], Assert.Single(ordered[1].Requirements).Resource);
+        }
+
+        private static Requirement GroupRequirement(Resource skill, AlternativeGroup group)
+            => new Requirement(skill, RequirementProfile.Level, Breakability.Unbreakable, 1, TimeSpan.Zero, alternateGroup: group);
     }
 }
