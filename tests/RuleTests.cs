@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 using static ZalriTra.Caldavio.Tests.TestModel;
-using static ZalriTra.Caldavio.Tests.ScheduleTests;
 
 namespace ZalriTra.Caldavio.Tests
 {
@@ -83,13 +82,7 @@ namespace ZalriTra.Caldavio.Tests
             var machine = Resource(scheduler, ResourceType.Recurring, 1);
             Activity blocker = Activity(2, Level(machine, 1)), preceding = Activity(3, Level(machine, 1)), succeeding = Activity(2);
             blocker.CompulsoryStart = At(0, 0);
-            scheduler.SetResources(new List<Resource> { machine });
-            scheduler.SetActivities(new List<Activity> { blocker, preceding, succeeding });
-            scheduler.SetConstraints(new List<Constraint> { new Constraint(preceding, succeeding) { ConstraintType = type, Duration = TimeSpan.FromHours(1) } });
-            Assert.True(scheduler.LoopCheck());
-
-            scheduler.Analyze(Monday);
-            scheduler.Schedule();
+            Run(scheduler, new List<Resource> { machine }, new List<Activity> { blocker, preceding, succeeding }, new List<Constraint> { new Constraint(preceding, succeeding) { ConstraintType = type, Duration = TimeSpan.FromHours(1) } });
 
             // analysis: the preceding activity 0:00-3:00, a lag of 1 h; the grid ends Thu 0:00, where the succeeding one ends at the latest
             var analyzed = scheduler.AnalyzedActivities.ToDictionary(ana => ana.BaseActivity);

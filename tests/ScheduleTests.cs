@@ -8,23 +8,6 @@ namespace ZalriTra.Caldavio.Tests
 {
     public class ScheduleTests
     {
-        private static CaldavioScheduler Run(CaldavioScheduler scheduler, IList<Resource> resources, params Activity[] activities)
-            => Run(scheduler, null, resources, activities);
-
-        private static CaldavioScheduler Run(CaldavioScheduler scheduler, Comparison<AnalyzedActivity> comparison, IList<Resource> resources, params Activity[] activities)
-        {
-            scheduler.SetResources(resources);
-            scheduler.SetActivities(activities.ToList());
-            scheduler.SetConstraints(new List<Constraint>());
-            Assert.True(scheduler.LoopCheck());
-            scheduler.Analyze(Monday);
-            scheduler.Schedule(comparison);
-            return scheduler;
-        }
-
-        internal static ScheduledActivity Scheduled(CaldavioScheduler scheduler, Activity activity)
-            => scheduler.ScheduledActivities.Single(sca => sca.BaseActivity.BaseActivity == activity);
-
         [Fact]
         public void ActivitiesOnACapacityOneMachineFollowEachOtherAroundAFixedOne()
         {
@@ -33,7 +16,7 @@ namespace ZalriTra.Caldavio.Tests
             Activity fixedOne = Activity(2, Level(machine, 1)), shortOne = Activity(3, Level(machine, 1)), longOne = Activity(6, Level(machine, 1));
             fixedOne.CompulsoryStart = At(0, 5);
 
-            Run(scheduler, new List<Resource> { machine }, shortOne, longOne, fixedOne);
+            Run(scheduler, new List<Resource> { machine }, new List<Activity> { shortOne, longOne, fixedOne });
 
             // the fixed activity keeps 5:00; the long one (less float) comes next and cannot fit before it
             AssertPlaced(Scheduled(scheduler, fixedOne), At(0, 5), At(0, 7));
@@ -51,7 +34,7 @@ namespace ZalriTra.Caldavio.Tests
             second.Priority = 2;
             third.Priority = 3;
 
-            Run(scheduler, (x, y) => x.BaseActivity.Priority.CompareTo(y.BaseActivity.Priority), new List<Resource> { stock }, third, second, first);
+            Run(scheduler, new List<Resource> { stock }, new List<Activity> { third, second, first }, comparison: (x, y) => x.BaseActivity.Priority.CompareTo(y.BaseActivity.Priority));
 
             AssertPlaced(Scheduled(scheduler, first), At(0, 0), At(0, 1));
             AssertPlaced(Scheduled(scheduler, second), At(0, 0), At(0, 1));
@@ -70,7 +53,7 @@ namespace ZalriTra.Caldavio.Tests
             backward.TargetFinishLate = At(0, 12);
             fixedOne.CompulsoryStart = At(0, 10);
 
-            Run(scheduler, new List<Resource> { machine }, backward, fixedOne);
+            Run(scheduler, new List<Resource> { machine }, new List<Activity> { backward, fixedOne });
 
             AssertPlaced(Scheduled(scheduler, backward), At(0, 8), At(0, 10));
         }
@@ -88,20 +71,13 @@ namespace ZalriTra.Caldavio.Tests
             limited.OverloadPlacement = overloadPlacement;
             limited.TargetFinishLate = At(0, 6);
 
-            Run(scheduler, new List<Resource> { machine }, fixedOne, limited);
+            Run(scheduler, new List<Resource> { machine }, new List<Activity> { fixedOne, limited });
 
             // OverloadMinimum: the placement before the target finish with the least overload; OverloadInitial: the earliest
             var scheduled = Scheduled(scheduler, limited);
             Assert.Equal(ScheduleStatus.PlacedWithOverload, scheduled.Status);
             Assert.Equal(At(0, startHour), scheduled.ScheduledStart);
             Assert.Equal(At(0, startHour + 4), scheduled.ScheduledFinish);
-        }
-
-        internal static void AssertPlaced(ScheduledActivity scheduled, DateTime start, DateTime finish)
-        {
-            Assert.Equal(ScheduleStatus.PlacedWithoutOverload, scheduled.Status);
-            Assert.Equal(start, scheduled.ScheduledStart);
-            Assert.Equal(finish, scheduled.ScheduledFinish);
         }
     }
 }

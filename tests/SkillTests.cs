@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 using static ZalriTra.Caldavio.Tests.TestModel;
-using static ZalriTra.Caldavio.Tests.ScheduleTests;
 
 namespace ZalriTra.Caldavio.Tests
 {
@@ -24,13 +23,7 @@ namespace ZalriTra.Caldavio.Tests
             Activity busy = Activity(5, Level(first, 1)), skilled = Activity(4, Level(skill, 1));
             busy.CompulsoryStart = At(0, 0);
             skilled.AlternativePattern = pattern;
-            scheduler.SetResources(new List<Resource> { first, second, skill });
-            scheduler.SetActivities(new List<Activity> { busy, skilled });
-            scheduler.SetConstraints(new List<Constraint>());
-            scheduler.LoopCheck();
-            scheduler.Analyze(Monday);
-
-            scheduler.Schedule();
+            Run(scheduler, new List<Resource> { first, second, skill }, new List<Activity> { busy, skilled });
 
             // the first alternative is busy until 5:00; the second is free but takes durationRatio times as long
             var scheduled = Scheduled(scheduler, skilled);
@@ -52,13 +45,7 @@ namespace ZalriTra.Caldavio.Tests
             Activity busy = Activity(3, Level(welder1, 1)), job = Activity(2, Level(welding, 1), Level(lifting, 1));
             busy.CompulsoryStart = At(0, 0);
             job.AlternativePattern = AlternativePattern.AlternativeDelay;
-            scheduler.SetResources(new List<Resource> { welder1, welder2, crane, welding, lifting });
-            scheduler.SetActivities(new List<Activity> { busy, job });
-            scheduler.SetConstraints(new List<Constraint>());
-            scheduler.LoopCheck();
-            scheduler.Analyze(Monday);
-
-            scheduler.Schedule();
+            Run(scheduler, new List<Resource> { welder1, welder2, crane, welding, lifting }, new List<Activity> { busy, job });
 
             var scheduled = Scheduled(scheduler, job);
             AssertPlaced(scheduled, At(0, 0), At(0, 2));
@@ -80,13 +67,7 @@ namespace ZalriTra.Caldavio.Tests
             scheduler.SetSkills(new List<Skill> { new Skill(skill, new List<AlternativeResource> { new AlternativeResource(first, 1), new AlternativeResource(second, 2) }) });
             Activity one = Activity(2, Level(skill, 1)), other = Activity(2, Level(skill, 1));
             one.AlternativePattern = other.AlternativePattern = AlternativePattern.AlternativeDelay;
-            scheduler.SetResources(new List<Resource> { first, second, skill });
-            scheduler.SetActivities(new List<Activity> { one, other });
-            scheduler.SetConstraints(new List<Constraint>());
-            scheduler.LoopCheck();
-            scheduler.Analyze(Monday);
-
-            scheduler.Schedule();
+            Run(scheduler, new List<Resource> { first, second, skill }, new List<Activity> { one, other });
 
             // both alternatives can take both activities at 0:00; equalizing prefers the one with the lesser load so far
             var chosen = scheduler.ScheduledActivities.OrderBy(sca => sca.BaseActivity.ScheduleOrder).Select(sca => Assert.Single(sca.Requirements).Resource).ToList();
@@ -107,13 +88,7 @@ namespace ZalriTra.Caldavio.Tests
             Activity busy = Activity(5, Level(first, 1)), one = Activity(2, GroupRequirement(skill, group)), other = Activity(2, GroupRequirement(skill, group));
             busy.CompulsoryStart = At(0, 0);
             one.AlternativePattern = other.AlternativePattern = AlternativePattern.AlternativeDelay;
-            scheduler.SetResources(new List<Resource> { first, second, skill });
-            scheduler.SetActivities(new List<Activity> { busy, one, other });
-            scheduler.SetConstraints(new List<Constraint>());
-            scheduler.LoopCheck();
-            scheduler.Analyze(Monday);
-
-            scheduler.Schedule();
+            Run(scheduler, new List<Resource> { first, second, skill }, new List<Activity> { busy, one, other });
 
             // the first of the two takes the second resource (the first is busy until 5:00); Linked keeps it for the other, Exclusive takes it away
             var ordered = scheduler.ScheduledActivities.Where(sca => sca.BaseActivity.BaseActivity != busy).OrderBy(sca => sca.BaseActivity.ScheduleOrder).ToList();

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 using static ZalriTra.Caldavio.Tests.TestModel;
-using static ZalriTra.Caldavio.Tests.ScheduleTests;
 
 namespace ZalriTra.Caldavio.Tests
 {
@@ -23,13 +22,7 @@ namespace ZalriTra.Caldavio.Tests
             Resource cutter = Resource(scheduler, ResourceType.Recurring, 1), oven = Resource(scheduler, ResourceType.Recurring, 1);
             Activity busy = Activity(6, Level(oven, 1)), cut = Activity(2, Level(cutter, 1)), bake = Activity(2, Level(oven, 1));
             busy.CompulsoryStart = At(0, 0);
-            scheduler.SetResources(new List<Resource> { cutter, oven });
-            scheduler.SetActivities(new List<Activity> { busy, cut, bake });
-            scheduler.SetConstraints(new List<Constraint> { new Constraint(cut, bake) { MaxDuration = TimeSpan.FromHours(1) } });
-            Assert.True(scheduler.LoopCheck());
-            scheduler.Analyze(Monday);
-
-            scheduler.Schedule();
+            Run(scheduler, new List<Resource> { cutter, oven }, new List<Activity> { busy, cut, bake }, new List<Constraint> { new Constraint(cut, bake) { MaxDuration = TimeSpan.FromHours(1) } });
 
             // the oven is busy until 6:00, so baking starts at 6:00; soft logic delays cutting to end at most 1 h before it
             AssertPlaced(Scheduled(scheduler, cut), At(0, precedingStartHour), At(0, precedingStartHour + 2));
@@ -45,13 +38,7 @@ namespace ZalriTra.Caldavio.Tests
             scheduler.SetSetupManager(new CaldavioSetupManager((precedor, successor, resource) => null));
             var machine = Resource(scheduler, ResourceType.Recurring, 1);
             Activity first = Activity(3, Level(machine, 1)), second = Activity(2, Level(machine, 1));
-            scheduler.SetResources(new List<Resource> { machine });
-            scheduler.SetActivities(new List<Activity> { first, second });
-            scheduler.SetConstraints(new List<Constraint> { new Constraint(first, second) });
-            Assert.True(scheduler.LoopCheck());
-            scheduler.Analyze(Monday);
-
-            scheduler.Schedule();
+            Run(scheduler, new List<Resource> { machine }, new List<Activity> { first, second }, new List<Constraint> { new Constraint(first, second) });
 
             Assert.All(scheduler.ScheduledActivities, scheduled => Assert.IsType<SetupScheduledActivity>(scheduled));
             AssertPlaced(Scheduled(scheduler, first), At(0, 0), At(0, 3));

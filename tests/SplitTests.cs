@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 using static ZalriTra.Caldavio.Tests.TestModel;
-using static ZalriTra.Caldavio.Tests.ScheduleTests;
 
 namespace ZalriTra.Caldavio.Tests
 {
@@ -24,13 +23,7 @@ namespace ZalriTra.Caldavio.Tests
             split.MaximumSplits = maximumSplits;
             split.MaximumInterval = maximumIntervalHours > 0 ? TimeSpan.FromHours(maximumIntervalHours) : null;
             split.ShortestSplits = shortestSplitsHours > 0 ? TimeSpan.FromHours(shortestSplitsHours) : null;
-            scheduler.SetResources(new List<Resource> { machine });
-            scheduler.SetActivities(new List<Activity> { fixedOne, split });
-            scheduler.SetConstraints(new List<Constraint>());
-            scheduler.LoopCheck();
-            scheduler.Analyze(Monday);
-
-            scheduler.Schedule();
+            Run(scheduler, new List<Resource> { machine }, new List<Activity> { fixedOne, split });
 
             // the machine is taken 2:00-4:00; a break of 2 h needs two splits, an interval of 2 h and pieces shorter than 3 h
             var scheduled = Scheduled(scheduler, split);

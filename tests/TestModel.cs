@@ -69,6 +69,29 @@ namespace ZalriTra.Caldavio.Tests
             return new Requirement(resource, RequirementProfile.Level, breakability, qty);
         }
 
+        /// <summary>Runs the scheduler as a caller does: Set..., LoopCheck (a clean network), Analyze from Monday 0:00, Schedule.</summary>
+        internal static CaldavioScheduler Run(CaldavioScheduler scheduler, IList<Resource> resources, IList<Activity> activities,
+            IList<Constraint> constraints = null, Comparison<AnalyzedActivity> comparison = null)
+        {
+            scheduler.SetResources(resources);
+            scheduler.SetActivities(activities);
+            scheduler.SetConstraints(constraints ?? new List<Constraint>());
+            Assert.True(scheduler.LoopCheck());
+            scheduler.Analyze(Monday);
+            scheduler.Schedule(comparison);
+            return scheduler;
+        }
+
+        internal static ScheduledActivity Scheduled(CaldavioScheduler scheduler, Activity activity)
+            => scheduler.ScheduledActivities.Single(sca => sca.BaseActivity.BaseActivity == activity);
+
+        internal static void AssertPlaced(ScheduledActivity scheduled, DateTime start, DateTime finish)
+        {
+            Assert.Equal(ScheduleStatus.PlacedWithoutOverload, scheduled.Status);
+            Assert.Equal(start, scheduled.ScheduledStart);
+            Assert.Equal(finish, scheduled.ScheduledFinish);
+        }
+
         internal static DateTime At(int day, int hour) => Monday.AddDays(day).AddHours(hour);
     }
 }

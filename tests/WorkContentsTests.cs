@@ -4,22 +4,13 @@ using System.Linq;
 using Xunit;
 using ZalriTra.Caldavio.Exceptions;
 using static ZalriTra.Caldavio.Tests.TestModel;
-using static ZalriTra.Caldavio.Tests.ScheduleTests;
 
 namespace ZalriTra.Caldavio.Tests
 {
     public class WorkContentsTests
     {
         private static ScheduledActivity Schedule(CaldavioScheduler scheduler, Activity activity, params Resource[] resources)
-        {
-            scheduler.SetResources(resources.ToList());
-            scheduler.SetActivities(new List<Activity> { activity });
-            scheduler.SetConstraints(new List<Constraint>());
-            scheduler.LoopCheck();
-            scheduler.Analyze(Monday);
-            scheduler.Schedule();
-            return Scheduled(scheduler, activity);
-        }
+            => Scheduled(Run(scheduler, resources.ToList(), new List<Activity> { activity }), activity);
 
         [Theory]
         [InlineData(ProfileLimit.None, 0, 0, 0, 5, "1,1,3,3,2")]
