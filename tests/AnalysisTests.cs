@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 using static ZalriTra.Caldavio.Tests.TestModel;
 
@@ -12,14 +13,17 @@ namespace ZalriTra.Caldavio.Tests
         public void LoopCheckReportsDanglingAndLoopingConstraints()
         {
             var scheduler = Scheduler();
-            Activity a = Activity(1), b = Activity(1), outside = Activity(1);
-            scheduler.SetActivities(new List<Activity> { a, b });
-            scheduler.SetConstraints(new List<Constraint> { new Constraint(a, outside), new Constraint(a, b), new Constraint(b, a) });
+            Activity a = Activity(1), b = Activity(1), outside = Activity(1), p = Activity(1), q = Activity(1);
+            p.Direction = Direction.Backward;
+            scheduler.SetActivities(new List<Activity> { a, b, p, q });
+            scheduler.SetConstraints(new List<Constraint> { new Constraint(a, outside), new Constraint(a, b), new Constraint(b, a), new Constraint(b, p), new Constraint(p, q) });
 
             Assert.False(scheduler.LoopCheck());
-            Assert.Equal(new[] { ConstraintStatus.Dangling, ConstraintStatus.Loop, ConstraintStatus.Loop },
+            Assert.Equal(new[] { ConstraintStatus.Dangling, ConstraintStatus.Normal, ConstraintStatus.Normal, ConstraintStatus.Loop, ConstraintStatus.Loop },
                 scheduler.AnalyzedConstraints.Select(con => con.Status));
-            Assert.Equal(2, scheduler.AnalyzedActivities.Count);
+            Assert.Equal(4, scheduler.AnalyzedActivities.Count);
+            // p and q follow the loop, so they are reached backward from q: the backward p keeps its direction before the forward q
+            Assert.Equal(Direction.BackwardConserved, scheduler.AnalyzedConstraints.Single(con => con.BaseConstraint.PrecedingActivity == p).Direction);
         }
 
         [Fact]
@@ -63,6 +67,61 @@ namespace ZalriTra.Caldavio.Tests
             Assert.Equal(TimeSpan.FromHours(15), analyzed[b].TotalFloat);
             Assert.Equal(TimeSpan.Zero, analyzed[a].FreeFloat);
             Assert.Equal(TimeSpan.FromHours(15), analyzed[b].FreeFloat);
+        }
+
+        [Fact]
+        public void AnalyzeCountsALeadOnASecondCalendarOutsideTheDuration()
+        {
+            var scheduler = Scheduler();
+            Resource calendar = WorkCalendar(scheduler), leadCalendar = WorkCalendar(scheduler);
+            calendar.Workability.SetQty(At(2, 12), 0m);
+            leadCalendar.Workability.SetQty(At(2, 12), 0m);
+            var activity = Activity(4, Level(calendar, 1, Breakability.Breakable),
+                new Requirement(leadCalendar, RequirementProfile.Level, Breakability.Breakable, 1, TimeSpan.FromHours(-1)));
+            scheduler.SetActivities(new List<Activity> { activity });
+            Assert.True(scheduler.LoopCheck());
+
+            Assert.True(Task.Run(() => scheduler.Analyze(Monday)).Wait(TimeSpan.FromSeconds(30)));
+
+            // the second calendar is needed 1 h before the start: Mon 8:00 is the first working hour, so 9:00-13:00;
+            // at the latest Wed 13:00-17:00, its hour before at 11:00 across Wednesday's break at 12:00
+            AssertDates(scheduler.AnalyzedActivities.Single(), At(0, 9), At(0, 13), At(2, 13), At(2, 17));
+        }
+
+        [Fact]
+        public void AnalyzeStartsAnActivityOnTwoCalendarsBeforeItsCompulsoryFinish()
+        {
+            var scheduler = Scheduler();
+            var activity = Activity(4, Level(WorkCalendar(scheduler), 1, Breakability.Breakable), Level(WorkCalendar(scheduler), 1, Breakability.Breakable));
+            activity.CompulsoryFinish = At(1, 10);
+            scheduler.SetActivities(new List<Activity> { activity });
+            Assert.True(scheduler.LoopCheck());
+
+            scheduler.Analyze(Monday);
+
+            // 4 working hours before Tue 10:00: Mon 15:00-17:00 and Tue 8:00-10:00
+            var analyzed = scheduler.AnalyzedActivities.Single();
+            Assert.Equal(At(0, 15), analyzed.EarlyStart);
+            Assert.Equal(At(1, 10), analyzed.EarlyFinish);
+        }
+
+        [Fact]
+        public void AnalyzeNeedsALeadOnASecondCalendarForTheWholeDuration()
+        {
+            var scheduler = Scheduler();
+            Resource calendar = WorkCalendar(scheduler), leadCalendar = WorkCalendar(scheduler);
+            leadCalendar.Workability.SetQty(At(0, 12), 0m);
+            var activity = Activity(4, Level(calendar, 1, Breakability.Breakable),
+                new Requirement(leadCalendar, RequirementProfile.Level, Breakability.Unbreakable, 1, TimeSpan.FromHours(2)));
+            scheduler.SetActivities(new List<Activity> { activity });
+            Assert.True(scheduler.LoopCheck());
+
+            scheduler.Analyze(Monday);
+
+            // the second calendar is needed for 4 h from 2 h after the start, unbroken: after Monday's break at 12:00, 13:00-17:00
+            var analyzed = scheduler.AnalyzedActivities.Single();
+            Assert.Equal(At(0, 11), analyzed.EarlyStart);
+            Assert.Equal(At(0, 15), analyzed.EarlyFinish);
         }
 
         private static void AssertDates(AnalyzedActivity analyzed, DateTime earlyStart, DateTime earlyFinish, DateTime lateStart, DateTime lateFinish)

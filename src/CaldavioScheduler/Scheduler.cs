@@ -167,7 +167,7 @@ namespace ZalriTra.Caldavio
                 {
                     for (var index = scheduler.TimeRange.ConvDate2Index(earliestStart.Value); index < scheduler.TimeRange.Length; index++)
                     {
-                        var finishIndex = this.TryPlaceForward(scheduler.TimeRange, calendarReqs, index);
+                        var finishIndex = this.TryPlaceForward(scheduler.TimeRange, calendarReqs, index, this.Duration);
                         if (finishIndex >= 0)
                         {
                             this.EarlyStart = scheduler.TimeRange.ConvIndex2Date(index, StartEnd.Start);
@@ -179,21 +179,25 @@ namespace ZalriTra.Caldavio
             }
         }
 
-        private int TryPlaceForward(TimeRange timeRange, IEnumerable<Requirement> calendarReqs, int index)
+        private int TryPlaceForward(TimeRange timeRange, IEnumerable<Requirement> calendarReqs, int index, TimeSpan duration)
         {
-            var durIndex = timeRange.TimeSpan2TimeUnits(this.Duration);
+            var durIndex = timeRange.TimeSpan2TimeUnits(duration);
             var minLeadr = timeRange.TimeSpan2TimeUnits(calendarReqs.Min(req => req.Leadr));
-            var maxTail = timeRange.TimeSpan2TimeUnits(calendarReqs.Max(req => req.Leadr.Add(req.Dur.HasValue ? req.Dur.Value : this.Duration)));
+            var maxTail = timeRange.TimeSpan2TimeUnits(calendarReqs.Max(req => req.Leadr.Add(req.Dur.HasValue ? req.Dur.Value : duration)));
             var breakables = calendarReqs.Where(req => req.Breakability == Breakability.Breakable);
             var unbreakables = calendarReqs.Where(req => req.Breakability == Breakability.Unbreakable);
             var backwardBreakOffset = 0;
             for (var offset = -1; offset >= minLeadr;)
             {
-                if (breakables.Any(req => !req.IsWorkabilityAdequate(index, offset, backwardBreakOffset, this.Duration)))
+                if (breakables.Any(req => !req.IsWorkabilityAdequate(index, offset, backwardBreakOffset, duration)))
                 {
                     backwardBreakOffset--;
+                    if (index + offset + backwardBreakOffset < 0)
+                    {
+                        return -1;
+                    }
                 }
-                else if (unbreakables.Any(req => !req.IsWorkabilityAdequate(index, offset, backwardBreakOffset, this.Duration)))
+                else if (unbreakables.Any(req => !req.IsWorkabilityAdequate(index, offset, backwardBreakOffset, duration)))
                 {
                     return -1;
                 }
@@ -206,7 +210,7 @@ namespace ZalriTra.Caldavio
             var forwardDurOffset = 0;
             for (var offset = 0; offset < maxTail;)
             {
-                if (breakables.Any(req => !req.IsWorkabilityAdequate(index, offset, forwardBreakOffset, this.Duration)))
+                if (breakables.Any(req => !req.IsWorkabilityAdequate(index, offset, forwardBreakOffset, duration)))
                 {
                     if (offset == 0)
                     {
@@ -221,7 +225,7 @@ namespace ZalriTra.Caldavio
                         }
                     }
                 }
-                else if (unbreakables.Any(req => !req.IsWorkabilityAdequate(index, offset, forwardBreakOffset, this.Duration)))
+                else if (unbreakables.Any(req => !req.IsWorkabilityAdequate(index, offset, forwardBreakOffset, duration)))
                 {
                     return -1;
                 }
@@ -259,7 +263,7 @@ namespace ZalriTra.Caldavio
             {
                 for (var index = blockIndex; index < workability.Length; index++)
                 {
-                    var finishIndex = this.TryPlaceForward(workability, calendarReqs, index);
+                    var finishIndex = this.TryPlaceForward(workability, calendarReqs, index, duration);
                     if (finishIndex >= 0)
                     {
                         return workability.ConvIndex2Date(finishIndex, StartEnd.Start);
@@ -270,10 +274,10 @@ namespace ZalriTra.Caldavio
             {
                 for (var index = blockIndex; index >= 0; index--)
                 {
-                    var finishIndex = this.TryPlaceForward(workability, calendarReqs, index);
+                    var finishIndex = this.TryPlaceForward(workability, calendarReqs, index, -duration);
                     if (finishIndex >= 0 && finishIndex <= blockIndex)
                     {
-                        return workability.ConvIndex2Date(finishIndex, StartEnd.Start);
+                        return workability.ConvIndex2Date(index, StartEnd.Start);
                     }
                 }
             }

@@ -68,6 +68,7 @@ namespace ZalriTra.Caldavio
                 if (breakableReqs.Any(req => !req.IsWorkabilityAdequate(index, offset, breakOffset, BaseActivity.Duration)))
                 {
                     breakOffset--;
+                    if (index + offset + breakOffset < 0) return -1;
                 }
                 else if (unbreakableReqs.Any(req => !req.IsWorkabilityAdequate(index, offset, breakOffset, BaseActivity.Duration)))
                 {
@@ -87,6 +88,7 @@ namespace ZalriTra.Caldavio
                 {
                     if (offset == 0) return -1;
                     breakOffset++;
+                    if (index + offset + breakOffset >= scheduler.TimeRange.Length) return -1;
                 }
                 else if (unbreakableReqs.Any(req => !req.IsWorkabilityAdequate(index, offset, breakOffset, BaseActivity.Duration)))
                 {
@@ -196,12 +198,16 @@ namespace ZalriTra.Caldavio
                 }
                 else
                 {
+                    if (offset == 1 - duOffset)
+                    {
+                        edgeDuOffset = breakOffset;
+                    }
                     offset--;
                 }
             }
 
 
-            int firstIndex = index - duOffset + (edgeDuOffset == 0 ? breakOffset : edgeDuOffset);
+            int firstIndex = index - duOffset + edgeDuOffset;
             return firstIndex;
         }
 
@@ -546,7 +552,7 @@ namespace ZalriTra.Caldavio
                             if (calendarReqs.Any(req => !req.IsWorkabilityAdequate(earlyFinish - duIndex, offset - 1, breakOffset, Duration)))
                             {
                                 breakOffset--;
-                                if (earlyFinish + offset + breakOffset < 0) return null;
+                                if (earlyFinish - duIndex + offset + breakOffset - 1 < 0) return null;
                             }
                             else
                             {

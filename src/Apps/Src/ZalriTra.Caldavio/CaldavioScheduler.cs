@@ -465,7 +465,7 @@ namespace ZalriTra.Caldavio
                     AnalyzedConstraint analyzedCons = new AnalyzedConstraint(movingCons, ConstraintStatus.Normal)
                     {
                         Direction = analyzed.AnalyzedDirection == Direction.Backward ? Direction.Backward : 
-                        movingCons.SucceedingActivity.Direction == Direction.Backward ? Direction.BackwardConserved : Direction.Forward
+                        movingCons.PrecedingActivity.Direction == Direction.Backward ? Direction.BackwardConserved : Direction.Forward
                     };
                     AnalyzedConstraints.Add(analyzedCons);
                     constraints.Remove(movingCons);
