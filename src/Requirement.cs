@@ -44,6 +44,7 @@ namespace ZalriTra.Caldavio
       Qty = qty;
       Leadr = leadr;
       Dur = dur;
+      MaximumQuantity = decimal.MaxValue;
             OriginalRequirement = origin;
     }
 
@@ -54,6 +55,7 @@ namespace ZalriTra.Caldavio
       Breakability = breakability;
       Qty = qty;
       Leadr = TimeSpan.Zero;
+      MaximumQuantity = decimal.MaxValue;
     }
 
         internal Requirement(Requirement origin, TimeSpan defaultDuration) : this(origin)
@@ -69,6 +71,10 @@ namespace ZalriTra.Caldavio
       Qty = origin.Qty;
       Leadr = origin.Leadr;
       Dur = origin.Dur;
+      AlternativeGroup = origin.AlternativeGroup;
+      MaximumQuantity = origin.MaximumQuantity;
+      MinimumQuantity = origin.MinimumQuantity;
+      ProfileLimit = origin.ProfileLimit;
             OriginalRequirement = origin;
     }
 
@@ -100,7 +106,7 @@ namespace ZalriTra.Caldavio
       var startIndex = Resource.Workability.ConvDate2Index(result.Value);
       do
       {
-        if (startIndex >= Resource.Workability.Length - leadrIndex - durIndex)
+        if (startIndex > Resource.Workability.Length - leadrIndex - durIndex)
         {
           return null;
         }
@@ -160,7 +166,7 @@ namespace ZalriTra.Caldavio
       {
         return true;
       }
-            if (Resource.Workability.TimeSpan2TimeUnits(Dur.HasValue ? Leadr + Dur.Value : du) - 1 < workOffset)
+            if (Resource.Workability.TimeSpan2TimeUnits(Leadr + (Dur ?? du)) - 1 < workOffset)
             {
                 return true;
             }
@@ -177,7 +183,7 @@ namespace ZalriTra.Caldavio
       }
       else
       {
-            var qty = ProType == RequirementProfile.Level ? Qty : Qty / Resource.Workability.TimeSpan2TimeUnits(Dur.Value);
+            var qty = ProType == RequirementProfile.Level ? Qty : Qty / Resource.Workability.TimeSpan2TimeUnits(Dur ?? du);
             Resource.Workability.Qty[index] -= qty;
 
             if (Resource.ResType == ResourceType.Consumable)

@@ -58,6 +58,43 @@ namespace ZalriTra.Caldavio.Tests
             AssertPlaced(Scheduled(scheduler, backward), At(0, 8), At(0, 10));
         }
 
+        [Fact]
+        public void ARequirementWithALeadIsPlacedAsSoonAsItsOwnSpanIsFree()
+        {
+            var scheduler = Scheduler();
+            Resource crane = Resource(scheduler, ResourceType.Recurring, 2), machine = Resource(scheduler, ResourceType.Recurring, 1);
+            Activity busy = Activity(1, Level(machine, 1)), activity = Activity(4, Level(crane, 1),
+                new Requirement(machine, RequirementProfile.Level, Breakability.Unbreakable, 1, TimeSpan.FromHours(2)));
+            busy.CompulsoryStart = At(0, 3);
+
+            Run(scheduler, new List<Resource> { crane, machine }, new List<Activity> { busy, activity });
+
+            // the machine is needed in the activity's last 2 h and is busy 3:00-4:00, so the activity starts at 2:00
+            AssertPlaced(Scheduled(scheduler, activity), At(0, 2), At(0, 6));
+        }
+
+        [Theory]
+        [InlineData(1)]
+        [InlineData(int.MaxValue)]
+        public void ABackwardActivityWhoseRequirementsAllHaveALeadGetsItsStart(int maximumSplits)
+        {
+            var scheduler = Scheduler();
+            var machine = Resource(scheduler, ResourceType.Recurring, 1);
+            var backward = Activity(3, new Requirement(machine, RequirementProfile.Level, Breakability.Unbreakable, 1, TimeSpan.FromHours(1)));
+            backward.MaximumSplits = maximumSplits;
+            backward.Direction = Direction.Backward;
+            backward.TargetFinishLate = At(0, 12);
+
+            Run(scheduler, new List<Resource> { machine }, new List<Activity> { backward });
+
+            // 9:00-12:00; the machine is taken from 1 h after the start
+            var scheduled = Scheduled(scheduler, backward);
+            AssertPlaced(scheduled, At(0, 9), At(0, 12));
+            Assert.Equal(TimeSpan.FromHours(1), Assert.Single(scheduled.Requirements).Leadr);
+            Assert.Equal(0m, machine.Workability.GetQty(At(0, 10)));
+            Assert.Equal(1m, machine.Workability.GetQty(At(0, 9)));
+        }
+
         [Theory]
         [InlineData(OverloadPlacement.OverloadMinimum, 2)]
         [InlineData(OverloadPlacement.OverloadInitial, 0)]

@@ -35,6 +35,36 @@ namespace ZalriTra.Caldavio.Tests
             Assert.Equal(quantities.Split(',').Select(decimal.Parse), scheduled.Requirements.Select(req => req.Qty));
         }
 
+        [Fact]
+        public void AWorkContentsRequirementWithoutQuantityLimitsTakesWhatEachUnitHolds()
+        {
+            var scheduler = Scheduler();
+            var crew = Resource(scheduler, ResourceType.WorkContents, 3);
+            crew.Workability.SetQty(At(0, 0), At(0, 1), 1);
+
+            var scheduled = Schedule(scheduler, Activity(1, new Requirement(crew, RequirementProfile.Total, Breakability.Unbreakable, 10)), crew);
+
+            AssertPlaced(scheduled, At(0, 0), At(0, 5));
+            Assert.Equal(new[] { 1m, 1m, 3m, 3m, 2m }, scheduled.Requirements.Select(req => req.Qty));
+        }
+
+        [Fact]
+        public void ATimeLimitedWorkContentsActivityWithoutRoomTakesEachOtherResourceOnce()
+        {
+            var scheduler = Scheduler();
+            Resource crew = Resource(scheduler, ResourceType.WorkContents, 0), machine = Resource(scheduler, ResourceType.Recurring, 1);
+            var activity = Activity(2, new Requirement(crew, RequirementProfile.Total, Breakability.Unbreakable, 10, TimeSpan.Zero, maximumQuantity: 3), Level(machine, 1));
+            activity.LimitType = LimitType.TimeLimited;
+
+            var scheduled = Schedule(scheduler, activity, crew, machine);
+
+            // the crew holds nothing, so the activity is placed with overload at its earliest, as a plain activity
+            Assert.Equal(ScheduleStatus.PlacedWithOverload, scheduled.Status);
+            Assert.Equal(At(0, 0), scheduled.ScheduledStart);
+            Assert.Equal(new[] { crew, machine }, scheduled.Requirements.Select(req => req.Resource));
+            Assert.Equal(0m, machine.Workability.GetQty(At(0, 1)));
+        }
+
         [Theory]
         [InlineData(typeof(MultipleWorkContentsRequirementsException))]
         [InlineData(typeof(SkillAndWorkContentsRequirementsException))]

@@ -207,6 +207,7 @@ namespace ZalriTra.Caldavio
             }
             if (this.LimitType == LimitType.TimeLimited)
             {
+                Requirements.Clear();
                 SimpleSchedule();
             }
         }
@@ -517,7 +518,7 @@ namespace ZalriTra.Caldavio
                 if (calendarRequirements.Any(req => !req.IsWorkabilityAdequate(finish - duIndex, offset - 1, breakOffset, Duration)))
                 {
                     breakOffset--;
-                    if (finish + offset + breakOffset < 0)
+                    if (finish - duIndex + offset + breakOffset - 1 < 0)
                     {
                         return -1;
                     }
@@ -1120,7 +1121,7 @@ namespace ZalriTra.Caldavio
             breakOffset = 0;
             int startOffset = 0;
             offset = -1;
-            while (offset >= MinOffset - duIndex)
+            while (offset >= Math.Min(MinOffset, 0) - duIndex)
             {
                 if (Breakables.Any(GetSplitBreakableResourceCheckFunction(at - duIndex, offset + duIndex, breakOffset, Duration, Consumptions)))
                 {

@@ -235,7 +235,7 @@ namespace ZalriTra.Caldavio
                     var ret = CheckBreakForward(index, offset, breakOffset);
                     if (ret == BreakType.Work)
                     {
-                        var units = Unbreakables.Where(req => !req.IsWorkabilityAdequate(index, offset, breakOffset, Duration, Consumptions));
+                        var units = Unbreakables.Where(req => !req.IsWorkabilityAdequate(index, offset, breakOffset, Duration, Consumptions)).ToList();
                         if (units.Any(req => req.Qty > 0))
                             return new Placement(false, index + CalculateSkippableUnits(offset, units));
                         SplitWork();
@@ -259,7 +259,7 @@ namespace ZalriTra.Caldavio
                     var ret = CheckBreakBackward(index, offset, breakOffset);
                     if (ret == BreakType.Work)
                     {
-                        var units = Unbreakables.Where(req => !req.IsWorkabilityAdequate(index - DuIndex, offset + DuIndex - 1, breakOffset, Duration, Consumptions));
+                        var units = Unbreakables.Where(req => !req.IsWorkabilityAdequate(index - DuIndex, offset + DuIndex - 1, breakOffset, Duration, Consumptions)).ToList();
                         if (units.Any())
                         {
                             var skip = units.Min(req => req.Leadr + (req.Dur ?? Duration));
@@ -282,7 +282,7 @@ namespace ZalriTra.Caldavio
                     var ret = CheckBreakBackward(index, offset, breakOffset);
                     if (ret == BreakType.Work)
                     {
-                        var units = Unbreakables.Where(req => !req.IsWorkabilityAdequate(index - DuIndex, offset + DuIndex - 1, breakOffset, Duration, Consumptions));
+                        var units = Unbreakables.Where(req => !req.IsWorkabilityAdequate(index - DuIndex, offset + DuIndex - 1, breakOffset, Duration, Consumptions)).ToList();
                         if (units.Any())
                         {
                             var skip = units.Min(req => req.Leadr + (req.Dur ?? Duration));
@@ -648,7 +648,7 @@ namespace ZalriTra.Caldavio
                 }
             }
 
-            if (MinOffset > duIndex)
+            if (MinOffset > 0)
                 ScheduledStart = TimeRange.ConvIndex2Date(at - duIndex + breakOffset, StartEnd.Start);
 
             Status = haveOverLoad ? ScheduleStatus.PlacedWithOverload : ScheduleStatus.PlacedWithoutOverload;
