@@ -110,48 +110,48 @@ namespace ZalriTra.Caldavio
                             if (con.Succeedor.EarlyStart.HasValue && !con.Precedor.Fixed)
                             {
                                 var earlyStart = con.AddDate(con.Succeedor.EarlyStart.Value, -con.MaxDuration.Value);
-                                changed = con.Precedor.DelayByEarlyFinish(this, earlyStart);
+                                changed |= con.Precedor.DelayByEarlyFinish(this, earlyStart);
                             }
                             if (con.Precedor.LateFinish.HasValue && !con.Succeedor.Fixed)
                             {
                                 var lateFinish = con.AddDate(con.Precedor.LateFinish.Value, con.MaxDuration.Value);
-                                changed = con.Succeedor.AdvanceByLateStart(this, lateFinish);
+                                changed |= con.Succeedor.AdvanceByLateStart(this, lateFinish);
                             }
                             break;
                         case ConstraintType.FF:
                             if (con.Succeedor.EarlyFinish.HasValue && !con.Precedor.Fixed)
                             {
                                 var earlyFinish = con.AddDate(con.Succeedor.EarlyFinish.Value, -con.MaxDuration.Value);
-                                changed = con.Precedor.DelayByEarlyFinish(this, earlyFinish);
+                                changed |= con.Precedor.DelayByEarlyFinish(this, earlyFinish);
                             }
                             if (con.Precedor.LateFinish.HasValue && !con.Succeedor.Fixed)
                             {
                                 var lateStart = con.AddDate(con.Precedor.LateFinish.Value, con.MaxDuration.Value);
-                                changed = con.Succeedor.AdvanceByLateFinish(this, lateStart);
+                                changed |= con.Succeedor.AdvanceByLateFinish(this, lateStart);
                             }
                             break;
                         case ConstraintType.SF:
                             if (con.Succeedor.EarlyFinish.HasValue && !con.Precedor.Fixed)
                             {
                                 var earlyStart = con.AddDate(con.Succeedor.EarlyFinish.Value, -con.MaxDuration.Value);
-                                changed = con.Precedor.DelayByEarlyStart(this, earlyStart);
+                                changed |= con.Precedor.DelayByEarlyStart(this, earlyStart);
                             }
                             if (con.Precedor.LateStart.HasValue && !con.Succeedor.Fixed)
                             {
                                 var lateFinish = con.AddDate(con.Precedor.LateStart.Value, con.MaxDuration.Value);
-                                changed = con.Succeedor.AdvanceByLateFinish(this, lateFinish);
+                                changed |= con.Succeedor.AdvanceByLateFinish(this, lateFinish);
                             }
                             break;
                         case ConstraintType.SS:
                             if (con.Succeedor.EarlyStart.HasValue && !con.Precedor.Fixed)
                             {
                                 var earlyStart = con.AddDate(con.Succeedor.EarlyStart.Value, -con.MaxDuration.Value);
-                                changed = con.Precedor.DelayByEarlyStart(this, earlyStart);
+                                changed |= con.Precedor.DelayByEarlyStart(this, earlyStart);
                             }
                             if (con.Precedor.LateStart.HasValue && !con.Succeedor.Fixed)
                             {
                                 var lateStart = con.AddDate(con.Precedor.LateStart.Value, con.MaxDuration.Value);
-                                changed = con.Succeedor.AdvanceByLateStart(this, lateStart);
+                                changed |= con.Succeedor.AdvanceByLateStart(this, lateStart);
                             }
                             break;
                     }

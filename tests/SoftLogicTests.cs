@@ -31,6 +31,29 @@ namespace ZalriTra.Caldavio.Tests
         }
 
         [Fact]
+        public void MaximumDurationsDelayEachPrecedingActivityInTheAnalysis()
+        {
+            SetLicense();
+            var scheduler = new CaldavioSoftLogicScheduler(Monday, Monday.AddDays(3), TimeSpan.FromHours(1), false, false);
+            Activity cut = Activity(2), bake = Activity(2), pack = Activity(2);
+            pack.TargetStartEarly = At(0, 10);
+            scheduler.SetActivities(new List<Activity> { cut, bake, pack });
+            scheduler.SetConstraints(new List<Constraint>
+            {
+                new Constraint(cut, bake) { MaxDuration = TimeSpan.FromHours(1) },
+                new Constraint(bake, pack) { MaxDuration = TimeSpan.FromHours(1) },
+            });
+            Assert.True(scheduler.LoopCheck());
+
+            scheduler.Analyze(Monday);
+
+            // packing starts at 10:00, so baking ends at 9:00 at the earliest, and then cutting at 6:00
+            var analyzed = scheduler.AnalyzedActivities.ToDictionary(ana => ana.BaseActivity);
+            Assert.Equal(At(0, 7), analyzed[bake].EarlyStart);
+            Assert.Equal(At(0, 4), analyzed[cut].EarlyStart);
+        }
+
+        [Fact]
         public void TheSetupSchedulerSchedulesThroughSetupActivities()
         {
             SetLicense();

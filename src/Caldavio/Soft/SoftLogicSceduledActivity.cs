@@ -158,7 +158,7 @@ namespace ZalriTra.Caldavio {
                 reschedule.PrecedingConstraints
                     .Where(con => con.MaxDuration.HasValue)
                     .ToLookup(scn => scn.PrecedingActivity)
-                    .All(grp => ReschedulePreceder(scheduler, grp ,true));
+                    .ToList().ForEach(grp => ReschedulePreceder(scheduler, grp ,true));
             }
             else {
                 if ((scheduler as CaldavioSoftLogicScheduler).Secure) {
@@ -218,7 +218,7 @@ namespace ZalriTra.Caldavio {
                 reschedule.SucceedingConstraints
                     .Where(con => con.MaxDuration.HasValue)
                     .ToLookup(scn => scn.SucceedingActivity)
-                    .All(grp => RescheduleSucceeder(scheduler,grp,true));
+                    .ToList().ForEach(grp => RescheduleSucceeder(scheduler,grp,true));
             }
             else {
                 if ((scheduler as CaldavioSoftLogicScheduler).Secure) {
