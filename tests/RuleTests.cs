@@ -50,6 +50,10 @@ namespace ZalriTra.Caldavio.Tests
             Assert.Null(calendar.AddDate(At(0, 9), TimeSpan.FromHours(-2)));
             Assert.Equal(TimeSpan.FromHours(4), calendar.SubtractDate(At(1, 10), At(0, 15)));
             Assert.Equal(TimeSpan.FromHours(-4), calendar.SubtractDate(At(0, 15), At(1, 10)));
+            // dates outside the grid count as not working: three days of 9 working hours
+            Assert.Equal(At(0, 10), calendar.AddDate(Monday.AddHours(-3), TimeSpan.FromHours(2)));
+            Assert.Equal(At(2, 15), calendar.AddDate(At(3, 5), TimeSpan.FromHours(-2)));
+            Assert.Equal(TimeSpan.FromHours(27), calendar.SubtractDate(At(3, 5), Monday.AddHours(-3)));
             // Push and Pull go to the next or previous working unit
             Assert.Equal(At(1, 8), calendar.Push(At(0, 17).AddMinutes(30)));
             Assert.Equal(At(0, 10), calendar.Push(At(0, 9).AddMinutes(30)));

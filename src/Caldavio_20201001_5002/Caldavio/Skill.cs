@@ -17,7 +17,7 @@ namespace ZalriTra.Caldavio
         public override string ToString()
         {
             return EquivalentResource.ToString() + "/"
-                + Alternatives.Select(alt => alt.ToString()).Aggregate((x, y) => x + "/" + y);
+                + string.Join("/", Alternatives.Select(alt => alt.ToString()));
         }
     }
 }

@@ -26,7 +26,7 @@ namespace ZalriTra.Caldavio {
                     if (startIndex >= Qty.Length) {
                         return null;
                     }
-                    if (Qty[startIndex] > 0) {
+                    if (startIndex >= 0 && Qty[startIndex] > 0) {
                         units--;
                     }
                     startIndex++;
@@ -36,7 +36,7 @@ namespace ZalriTra.Caldavio {
                     if (startIndex < 1) {
                         return null;
                     }
-                    if (Qty[startIndex - 1] > 0) {
+                    if (startIndex <= Qty.Length && Qty[startIndex - 1] > 0) {
                         units++;
                     }
                     startIndex--;
@@ -62,7 +62,7 @@ namespace ZalriTra.Caldavio {
 
             int endIndex = ConvDate2Index(end), startIndex = ConvDate2Index(start);
             TimeSpan result = TimeSpan.Zero;
-            for (int i = startIndex; i < endIndex; i++) {
+            for (int i = Math.Max(startIndex, 0); i < Math.Min(endIndex, Length); i++) {
                 if (Qty[i] > 0) {
                     result = result.Add(TimeUnit);
                 }

@@ -28,7 +28,7 @@ namespace ZalriTra.Caldavio {
             var requirement = skillRequirements.First(req => skillDict.ContainsKey(req.Resource));
             var skill = skillDict[requirement.Resource];
 
-            var partialResult = CartesianProduct(skillRequirements.Skip(1), skillDict, alternativeGroupDict, noAlternative);
+            var partialResult = CartesianProduct(skillRequirements.SkipWhile(req => req != requirement).Skip(1), skillDict, alternativeGroupDict, noAlternative);
             var result = new List<IEnumerable<SpreadAlternative>>();
             foreach (var partialElement in partialResult) {
                 foreach (var alternative in GetAlternatives(noAlternative, requirement, alternativeGroupDict, skill, partialElement)) {
