@@ -78,14 +78,12 @@ namespace ZalriTra.Caldavio.Tests
             leadCalendar.Workability.SetQty(At(2, 12), 0m);
             var activity = Activity(4, Level(calendar, 1, Breakability.Breakable),
                 new Requirement(leadCalendar, RequirementProfile.Level, Breakability.Breakable, 1, TimeSpan.FromHours(-1)));
-            scheduler.SetActivities(new List<Activity> { activity });
-            Assert.True(scheduler.LoopCheck());
 
-            Assert.True(Task.Run(() => scheduler.Analyze(Monday)).Wait(TimeSpan.FromSeconds(30)));
+            var analyzed = AnalyzeAlone(scheduler, activity);
 
             // the second calendar is needed 1 h before the start: Mon 8:00 is the first working hour, so 9:00-13:00;
             // at the latest Wed 13:00-17:00, its hour before at 11:00 across Wednesday's break at 12:00
-            AssertDates(scheduler.AnalyzedActivities.Single(), At(0, 9), At(0, 13), At(2, 13), At(2, 17));
+            AssertDates(analyzed, At(0, 9), At(0, 13), At(2, 13), At(2, 17));
         }
 
         [Fact]
@@ -94,13 +92,10 @@ namespace ZalriTra.Caldavio.Tests
             var scheduler = Scheduler();
             var activity = Activity(4, Level(WorkCalendar(scheduler), 1, Breakability.Breakable), Level(WorkCalendar(scheduler), 1, Breakability.Breakable));
             activity.CompulsoryFinish = At(1, 10);
-            scheduler.SetActivities(new List<Activity> { activity });
-            Assert.True(scheduler.LoopCheck());
 
-            scheduler.Analyze(Monday);
+            var analyzed = AnalyzeAlone(scheduler, activity);
 
             // 4 working hours before Tue 10:00: Mon 15:00-17:00 and Tue 8:00-10:00
-            var analyzed = scheduler.AnalyzedActivities.Single();
             Assert.Equal(At(0, 15), analyzed.EarlyStart);
             Assert.Equal(At(1, 10), analyzed.EarlyFinish);
         }
@@ -113,15 +108,21 @@ namespace ZalriTra.Caldavio.Tests
             leadCalendar.Workability.SetQty(At(0, 12), 0m);
             var activity = Activity(4, Level(calendar, 1, Breakability.Breakable),
                 new Requirement(leadCalendar, RequirementProfile.Level, Breakability.Unbreakable, 1, TimeSpan.FromHours(2)));
-            scheduler.SetActivities(new List<Activity> { activity });
-            Assert.True(scheduler.LoopCheck());
 
-            scheduler.Analyze(Monday);
+            var analyzed = AnalyzeAlone(scheduler, activity);
 
             // the second calendar is needed for 4 h from 2 h after the start, unbroken: after Monday's break at 12:00, 13:00-17:00
-            var analyzed = scheduler.AnalyzedActivities.Single();
             Assert.Equal(At(0, 11), analyzed.EarlyStart);
             Assert.Equal(At(0, 15), analyzed.EarlyFinish);
+        }
+
+        /// <summary>Analyses one activity from Monday 0:00; an analysis that does not end within 30 s fails.</summary>
+        private static AnalyzedActivity AnalyzeAlone(CaldavioScheduler scheduler, Activity activity)
+        {
+            scheduler.SetActivities(new List<Activity> { activity });
+            Assert.True(scheduler.LoopCheck());
+            Assert.True(Task.Run(() => scheduler.Analyze(Monday)).Wait(TimeSpan.FromSeconds(30)));
+            return scheduler.AnalyzedActivities.Single();
         }
 
         private static void AssertDates(AnalyzedActivity analyzed, DateTime earlyStart, DateTime earlyFinish, DateTime lateStart, DateTime lateFinish)
