@@ -2,8 +2,6 @@ using System.Collections.Generic;
 
 namespace ZalriTra.Caldavio
 {
-  using Val = DecimalExtended;
-  using static DecimalExtended;
   using static Resource;
   internal class Placement
   {

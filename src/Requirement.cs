@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 namespace ZalriTra.Caldavio
 {
-  using Val = DecimalExtended;
-  using static DecimalExtended;
   using static Resource;
   internal class Requirement
   {
@@ -113,7 +111,7 @@ namespace ZalriTra.Caldavio
         var available = true;
         for (int index = startIndex+ leadrIndex; index < startIndex+ leadrIndex+ durIndex; index++)
         {
-            if (Resource.Workability.Qty[index] <= Val.Zero)
+            if (Resource.Workability.Qty[index] <= decimal.Zero)
           {
             available = false;
             break;
@@ -146,7 +144,7 @@ namespace ZalriTra.Caldavio
         var available = true;
         for (int index = startIndex2; index <= startIndex- durIndex2 + leadrIndex + durIndex; index++)
         {
-            if (Resource.Workability.Qty[index] <= Val.Zero)
+            if (Resource.Workability.Qty[index] <= decimal.Zero)
           {
             available = false;
             break;
@@ -179,7 +177,7 @@ namespace ZalriTra.Caldavio
 
       if (Resource.ResType == ResourceType.Calendar)
       {
-        return Resource.Workability.Qty[index] > Val.Zero;
+        return Resource.Workability.Qty[index] > decimal.Zero;
       }
       else
       {
@@ -188,17 +186,17 @@ namespace ZalriTra.Caldavio
 
             if (Resource.ResType == ResourceType.Consumable)
         {
-                var result = (Resource.Workability.Qty[index] >= Val.Zero);
+                var result = (Resource.Workability.Qty[index] >= decimal.Zero);
                 for (int i = index + 1; i < Resource.Workability.Length; i++)
                 {
                     Resource.Workability.Qty[i] -= qty;
-                    result &= (Resource.Workability.Qty[i] >= Val.Zero);
+                    result &= (Resource.Workability.Qty[i] >= decimal.Zero);
                 }
                 return result;
         }
         else
         {
-                return Resource.Workability.Qty[index] >= Val.Zero;
+                return Resource.Workability.Qty[index] >= decimal.Zero;
         }
       }
     }
@@ -269,7 +267,7 @@ namespace ZalriTra.Caldavio
 
         internal bool WorkContentsCheck(int startIndex, int workOffset, int breakOffset, TimeSpan du, ref decimal remainQty, ICollection<Consumption> consumptions)
         {
-            if (remainQty <= Val.Zero)
+            if (remainQty <= decimal.Zero)
             {
                 return true;
             }
@@ -279,7 +277,7 @@ namespace ZalriTra.Caldavio
                 return false;
             }
             var availableQty = Resource.Workability.Qty[index];
-            if (availableQty <= Val.Zero && workOffset == 0)
+            if (availableQty <= decimal.Zero && workOffset == 0)
             {
                 return false;
             }
@@ -290,7 +288,7 @@ namespace ZalriTra.Caldavio
             var consumedQty = Math.Min(Math.Min(availableQty, MaximumQuantity), remainQty);
             Resource.Workability.Qty[index] -= consumedQty;
             remainQty -= consumedQty;
-            if (consumptions != null && consumedQty != Val.Zero)
+            if (consumptions != null && consumedQty != decimal.Zero)
             {
                 consumptions.Add(new Consumption(Resource, index, breakOffset, consumedQty));
             }

@@ -1,9 +1,6 @@
 using System;
 namespace ZalriTra.Caldavio
 {
-  using Val = DecimalExtended;
-  using static DecimalExtended;
-
   internal class Resource
   {
     internal ResourceType ResType { get; set; }
