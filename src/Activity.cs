@@ -1,9 +1,6 @@
-using Microsoft.Extensions.Configuration;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
-using System.Security.Cryptography;
 
 namespace ZalriTra.Caldavio
 {

@@ -2,8 +2,6 @@ using System;
 
 namespace ZalriTra.Caldavio
 {
-  using static Workability;
-
   public class CaldavioSetupManager
   {
         private Func<Activity, Activity, Resource, Activity> InnerManager { get; }

@@ -2,9 +2,6 @@ using System;
 
 namespace ZalriTra.Caldavio
 {
-  using static Requirement;
-        using static Workability;
-
   public class CaldavioSetupScheduler: CaldavioScheduler
   {
         protected CaldavioSetupManager SetupManager { get; private set; }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 namespace ZalriTra.Caldavio
 {
-  using static Resource;
   internal class Placement
   {
         internal const int INVALID = -1;

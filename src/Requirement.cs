@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 namespace ZalriTra.Caldavio
 {
-  using static Resource;
   internal class Requirement
   {
         internal Resource Resource { get; set; }
