@@ -23,8 +23,7 @@ namespace ZalriTra.Caldavio
             {
                 if (BaseActivity.Requirements == null)
                 {
-                    IEnumerable<Requirement> reqs = new List<Requirement>();
-                    return reqs;
+                    return new List<Requirement>();
                 }
 
                 return BaseActivity.Requirements.Where(req => req.Resource.ResType == ResourceType.Calendar);

@@ -19,8 +19,7 @@ namespace ZalriTra.Caldavio
             {
                 if (BaseConstraint.Requirements == null)
                 {
-                    IEnumerable<Requirement> reqs = new List<Requirement>();
-                    return reqs;
+                    return new List<Requirement>();
                 }
 
                 return BaseConstraint.Requirements.Where(req => req.Resource.ResType == ResourceType.Calendar);

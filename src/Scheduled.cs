@@ -157,7 +157,7 @@ namespace ZalriTra.Caldavio
                 if (OverloadPlacement == OverloadPlacement.OverloadMinimum
                     && IsSplittable)
                 {
-                    ((ScheduledActivity)this).Requirements
+                    Requirements
                         .Where(req => req.Resource.ResType != ResourceType.Calendar)
                         .ToList()
                         .ForEach(req => req.Breakability = Breakability.Unbreakable);
@@ -223,7 +223,7 @@ namespace ZalriTra.Caldavio
                     {
                         consumptions.ForEach(Consumptions.Add);
                         if (Unbreakables.Where(req => !req.IsWorkabilityAdequate(index, offset, breakOffset, Duration, Consumptions)).Any())
-                            return new Placement(false, -1, -1);
+                            return new Placement(false, Placement.INVALID, Placement.INVALID);
                         offset--;
                     }
                 }

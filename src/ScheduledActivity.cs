@@ -993,7 +993,7 @@ namespace ZalriTra.Caldavio
                 TimeSpan lead = IsForward
                     ? consumedAt.Subtract(ScheduledStart.Value)
                     : consumedAt.Subtract(ScheduledFinish.Value).Add(this.TimeRange.TimeUnits2TimeSpan(workLength));
-                Requirements.Add(new Requirement(consumption.Resource, RequirementProfile.Level, Breakability.Unbreakable, consumption.Quantity, lead, this.TimeRange.TimeUnit, (AlternativeGroup)null, decimal.MaxValue, decimal.Zero, ProfileLimit.None, (Requirement)null));
+                Requirements.Add(new Requirement(consumption.Resource, RequirementProfile.Level, Breakability.Unbreakable, consumption.Quantity, lead, this.TimeRange.TimeUnit, null, decimal.MaxValue, decimal.Zero, ProfileLimit.None, null));
             }
             return this.TimeRange.TimeUnits2TimeSpan(workLength);
         }
@@ -1392,7 +1392,7 @@ namespace ZalriTra.Caldavio
             {
                 return this.TimeRange.ConvDate2Index(lateStart ?? scheduler.Start) + DuIndex;
             }
-            DateTime? adjustedFinish = breakableCalendar.Resource.Workability.AddDate(lateStart, (TimeSpan?)Duration);
+            DateTime? adjustedFinish = breakableCalendar.Resource.Workability.AddDate(lateStart, Duration);
             return this.TimeRange.ConvDate2Index(adjustedFinish ?? scheduler.Finish);
         }
 

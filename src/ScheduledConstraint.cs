@@ -61,20 +61,19 @@ namespace ZalriTra.Caldavio
 
         internal override bool Place(int at)
         {
-            var iDuration = Duration;
-            var lDuration = TimeRange.TimeSpan2TimeUnits(iDuration);
+            var duIndex = TimeRange.TimeSpan2TimeUnits(Duration);
             // 思考なし遅延制約はこちら
             if (Requirements == null || !Requirements.Any())
             {
                 if (IsForward)
                 {
                     ScheduledStart = TimeRange.ConvIndex2Date(at, StartEnd.Start);
-                    ScheduledFinish = TimeRange.ConvIndex2Date(at + lDuration, StartEnd.Start);
+                    ScheduledFinish = TimeRange.ConvIndex2Date(at + duIndex, StartEnd.Start);
                 }
                 else
                 {
                     ScheduledFinish = TimeRange.ConvIndex2Date(at, StartEnd.Start);
-                    ScheduledStart = TimeRange.ConvIndex2Date(at - lDuration, StartEnd.Start);
+                    ScheduledStart = TimeRange.ConvIndex2Date(at - duIndex, StartEnd.Start);
                 }
 
                 Status = ScheduleStatus.PlacedWithoutOverload;
@@ -88,7 +87,7 @@ namespace ZalriTra.Caldavio
                     ScheduledStart = TimeRange.ConvIndex2Date(at, StartEnd.Start);
                     if (ScheduledStart != null)
                     {
-                        ScheduledFinish = reqResource.AddDate((DateTime)ScheduledStart, iDuration);
+                        ScheduledFinish = reqResource.AddDate((DateTime)ScheduledStart, Duration);
                         Status = ScheduleStatus.PlacedWithoutOverload;
                     }
                     else PlaceFail();
@@ -98,7 +97,7 @@ namespace ZalriTra.Caldavio
                     ScheduledFinish = TimeRange.ConvIndex2Date(at, StartEnd.Start);
                     if (ScheduledFinish != null)
                     {
-                        ScheduledStart = reqResource.AddDate((DateTime)ScheduledFinish, -iDuration);
+                        ScheduledStart = reqResource.AddDate((DateTime)ScheduledFinish, -Duration);
                         Status = ScheduleStatus.PlacedWithoutOverload;
                     }
                     else PlaceFail();
@@ -255,22 +254,22 @@ namespace ZalriTra.Caldavio
                         return PrecedingActivity.ScheduledFinish != null
                             && SucceedingActivity.ScheduledFinish != null
                                 ? Subtract((DateTime)PrecedingActivity.ScheduledFinish, (DateTime)SucceedingActivity.ScheduledFinish)
-                                : (TimeSpan?)null;
+                                : null;
                     case ConstraintType.FS:
                         return PrecedingActivity.ScheduledFinish != null
                             && SucceedingActivity.ScheduledStart != null
                                 ? Subtract((DateTime)PrecedingActivity.ScheduledFinish, (DateTime)SucceedingActivity.ScheduledStart)
-                                : (TimeSpan?)null;
+                                : null;
                     case ConstraintType.SF:
                         return PrecedingActivity.ScheduledStart != null
                             && SucceedingActivity.ScheduledFinish != null
                                 ? Subtract((DateTime)PrecedingActivity.ScheduledStart, (DateTime)SucceedingActivity.ScheduledFinish)
-                                : (TimeSpan?)null;
+                                : null;
                     case ConstraintType.SS:
                         return PrecedingActivity.ScheduledStart != null
                             && SucceedingActivity.ScheduledStart != null
                                 ? Subtract((DateTime)PrecedingActivity.ScheduledStart, (DateTime)SucceedingActivity.ScheduledStart)
-                                : (TimeSpan?)null;
+                                : null;
                     default:
                         return null;
                 }

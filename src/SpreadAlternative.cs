@@ -56,8 +56,7 @@ namespace ZalriTra.Caldavio {
             if (noAlternative) {
                 return skill.Alternatives.OrderBy(x => x.Priority).Take(1);
             }
-            AlternativeGroupCriteria alcq;
-            if (requirement.AlternativeGroup != null && alternativeGroupDict.TryGetValue(requirement.AlternativeGroup.Core, out alcq)) {
+            if (requirement.AlternativeGroup != null && alternativeGroupDict.TryGetValue(requirement.AlternativeGroup.Core, out _)) {
                 return requirement.AlternativeGroup.ApplyCriteria(skill.Alternatives, requirement.AlternativeGroup.Type, alternativeGroupDict);
             }
             return skill.Alternatives.OrderBy(x => x.Priority);

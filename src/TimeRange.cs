@@ -57,8 +57,7 @@ namespace ZalriTra.Caldavio {
             }
 
             var ceiledUnit = Convert.ToInt32(Math.Ceiling(offsetUnit));
-            var result = Start;
-            return result.AddMinutes(ceiledUnit * TimeUnit.TotalMinutes);
+            return Start.AddMinutes(ceiledUnit * TimeUnit.TotalMinutes);
         }
 
         /// <summary>
@@ -71,9 +70,8 @@ namespace ZalriTra.Caldavio {
             if (flooredUnit < 0 || flooredUnit >= Length) {
                 return null;
             }
-            var result = Start;
             var offset = flooredUnit * TimeUnit.TotalMinutes;
-            return result.AddMinutes(offset);
+            return Start.AddMinutes(offset);
         }
 
         /// <summary>
