@@ -53,7 +53,7 @@ namespace ZalriTra.Caldavio
         {
             int duIndex = scheduler.TimeRange.TimeSpan2TimeUnits(BaseActivity.Duration);
             int minLeadrOffset = scheduler.TimeRange.TimeSpan2TimeUnits(calendarReqs.Min(req => req.Leadr));
-            int maxLeadradOffset = scheduler.TimeRange.TimeSpan2TimeUnits(calendarReqs.Max(req => req.Leadr + (req.Dur != null ? (TimeSpan)req.Dur : BaseActivity.Duration)));
+            int maxLeadrOffset = scheduler.TimeRange.TimeSpan2TimeUnits(calendarReqs.Max(req => req.Leadr + (req.Dur != null ? (TimeSpan)req.Dur : BaseActivity.Duration)));
 
             IEnumerable<Requirement> breakableReqs = calendarReqs.Where(req => req.Breakability == Breakability.Breakable);
             IEnumerable<Requirement> unbreakableReqs = calendarReqs.Where(req => req.Breakability == Breakability.Unbreakable);
@@ -81,7 +81,7 @@ namespace ZalriTra.Caldavio
             //Up search
             breakOffset = 0;
             int edgeDuOffset = 0;
-            for (int offset = 0; offset < maxLeadradOffset;)
+            for (int offset = 0; offset < maxLeadrOffset;)
             {
                 if (breakableReqs.Any(req => !req.IsWorkabilityAdequate(index, offset, breakOffset, BaseActivity.Duration)))
                 {

@@ -149,7 +149,7 @@ namespace ZalriTra.Caldavio
                 comparison = (x, y) => x.TotalFloat.CompareTo(y.TotalFloat);
             }
 
-            Comparison<AnalyzedActivity> comparison2 = (x, y) =>
+            Comparison<AnalyzedActivity> stableComparison = (x, y) =>
             {
                 int comp1 = comparison(x, y);
                 if (comp1 != 0) return comp1;
@@ -157,7 +157,7 @@ namespace ZalriTra.Caldavio
                 return x.ScheduleOrder.CompareTo(y.ScheduleOrder);
             };
 
-            analyzedActivities.Sort(comparison2);
+            analyzedActivities.Sort(stableComparison);
 
             analyzedActivities.ForEach(analyzed => analyzed.SetScheduleOrder(0));
             counter = 0;
@@ -165,7 +165,7 @@ namespace ZalriTra.Caldavio
 
             foreach (AnalyzedActivity analyzedActivity in analyzedActivities)
             {
-                counter = SetSchedulingOrderAfterDecisives(analyzedActivity, counter, comparison2);
+                counter = SetSchedulingOrderAfterDecisives(analyzedActivity, counter, stableComparison);
             }
         }
 

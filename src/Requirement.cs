@@ -131,17 +131,17 @@ namespace ZalriTra.Caldavio
       {
         return result;
       }
-      var durIndex2 = Resource.Workability.TimeSpan2TimeUnits(activityDuration);
+      var activityDurIndex = Resource.Workability.TimeSpan2TimeUnits(activityDuration);
       var startIndex = Resource.Workability.ConvDate2Index(result.Value) - 1;
       do
       {
-        var startIndex2 = startIndex - durIndex2 + leadrIndex + 1;
-        if (startIndex2 < 0)
+        var spanStartIndex = startIndex - activityDurIndex + leadrIndex + 1;
+        if (spanStartIndex < 0)
         {
           return null;
         }
         var available = true;
-        for (int index = startIndex2; index <= startIndex- durIndex2 + leadrIndex + durIndex; index++)
+        for (int index = spanStartIndex; index <= startIndex- activityDurIndex + leadrIndex + durIndex; index++)
         {
             if (Resource.Workability.Qty[index] <= decimal.Zero)
           {
@@ -232,17 +232,17 @@ namespace ZalriTra.Caldavio
         {
           return start.Add(duration);
         }
-        var start2 = start.Add(Leadr);
+        var spanStart = start.Add(Leadr);
         if (Leadr + dur >= duration)
         {
-          return Resource.AddDate(start2, duration.Subtract(Leadr));
+          return Resource.AddDate(spanStart, duration.Subtract(Leadr));
         }
-                var end2 = Resource.AddDate(start2, dur);
-        if (!end2.HasValue)
+                var spanEnd = Resource.AddDate(spanStart, dur);
+        if (!spanEnd.HasValue)
         {
           return null;
         }
-                return end2.Value.Add(duration - Leadr - dur);
+                return spanEnd.Value.Add(duration - Leadr - dur);
       }
       else
       {
@@ -250,17 +250,17 @@ namespace ZalriTra.Caldavio
         {
           return start.Add(duration);
         }
-        var start2 = start.Add(-Leadr);
+        var spanStart = start.Add(-Leadr);
         if (Leadr + dur <= duration)
         {
-          return Resource.AddDate(start2, duration.Subtract(Leadr));
+          return Resource.AddDate(spanStart, duration.Subtract(Leadr));
         }
-                var end2 = Resource.AddDate(start2, dur);
-        if (!end2.HasValue)
+                var spanEnd = Resource.AddDate(spanStart, dur);
+        if (!spanEnd.HasValue)
         {
           return null;
         }
-                return end2.Value.Add(duration - Leadr - dur);
+                return spanEnd.Value.Add(duration - Leadr - dur);
       }
     }
 

@@ -169,24 +169,24 @@ namespace ZalriTra.Caldavio {
                         con.Unplace();
                         switch (con.ConstraintType) {
                             case ConstraintType.FF:
-                                var target0 = con.AddDate((DateTime)ScheduledFinish, -con.MaxDuration.Value);
-                                if (target0.HasValue) {
+                                var targetFromFinish = con.AddDate((DateTime)ScheduledFinish, -con.MaxDuration.Value);
+                                if (targetFromFinish.HasValue) {
 
-                                    var newStart = reschedule.GetStartDate(target0.Value);
+                                    var newStart = reschedule.GetStartDate(targetFromFinish.Value);
 
-                                    if (scheduler.StretchDelay && newStart.HasValue && reschedule.GetFinishDate(newStart.Value) < target0) {
+                                    if (scheduler.StretchDelay && newStart.HasValue && reschedule.GetFinishDate(newStart.Value) < targetFromFinish) {
                                         newStart = newStart.Value.Add(scheduler.TimeUnit);
                                     }
                                     reschedule.DelaySoftLogicEarlyStart(newStart);
                                 }
                                 break;
                             case ConstraintType.FS:
-                                var target1 = con.AddDate((DateTime)ScheduledStart, -con.MaxDuration.Value);
-                                if (target1.HasValue) {
+                                var targetFromStart = con.AddDate((DateTime)ScheduledStart, -con.MaxDuration.Value);
+                                if (targetFromStart.HasValue) {
 
-                                    var newStart = reschedule.GetStartDate(target1.Value);
+                                    var newStart = reschedule.GetStartDate(targetFromStart.Value);
 
-                                    if (scheduler.StretchDelay && newStart.HasValue && reschedule.GetFinishDate(newStart.Value) < target1) {
+                                    if (scheduler.StretchDelay && newStart.HasValue && reschedule.GetFinishDate(newStart.Value) < targetFromStart) {
                                         newStart = newStart.Value.Add(scheduler.TimeUnit);
                                     }
                                     reschedule.DelaySoftLogicEarlyStart(newStart);
@@ -233,10 +233,10 @@ namespace ZalriTra.Caldavio {
                                 reschedule.AdvanceSoftLogicLateFinish(con.AddDate((DateTime)ScheduledFinish, con.MaxDuration.Value));
                                 break;
                             case ConstraintType.FS:
-                                var target1 = con.AddDate((DateTime)ScheduledFinish, con.MaxDuration.Value);
-                                if (target1.HasValue) {
-                                    var newFinish = reschedule.GetFinishDate(target1.Value);
-                                    if (scheduler.StretchDelay && newFinish.HasValue && reschedule.GetStartDate(newFinish.Value) > target1) {
+                                var targetFromFinish = con.AddDate((DateTime)ScheduledFinish, con.MaxDuration.Value);
+                                if (targetFromFinish.HasValue) {
+                                    var newFinish = reschedule.GetFinishDate(targetFromFinish.Value);
+                                    if (scheduler.StretchDelay && newFinish.HasValue && reschedule.GetStartDate(newFinish.Value) > targetFromFinish) {
                                         newFinish = newFinish.Value.Add(-scheduler.TimeUnit);
                                     }
                                     reschedule.AdvanceSoftLogicLateFinish(newFinish);
@@ -246,10 +246,10 @@ namespace ZalriTra.Caldavio {
                                 reschedule.AdvanceSoftLogicLateFinish(con.AddDate((DateTime)ScheduledStart, con.MaxDuration.Value));
                                 break;
                             case ConstraintType.SS:
-                                var target0 = con.AddDate((DateTime)ScheduledStart, con.MaxDuration.Value);
-                                if (target0.HasValue) {
-                                    var newFinish = reschedule.GetFinishDate(target0.Value);
-                                    if (scheduler.StretchDelay && newFinish.HasValue && reschedule.GetStartDate(newFinish.Value) > target0) {
+                                var targetFromStart = con.AddDate((DateTime)ScheduledStart, con.MaxDuration.Value);
+                                if (targetFromStart.HasValue) {
+                                    var newFinish = reschedule.GetFinishDate(targetFromStart.Value);
+                                    if (scheduler.StretchDelay && newFinish.HasValue && reschedule.GetStartDate(newFinish.Value) > targetFromStart) {
                                         newFinish = newFinish.Value.Add(-scheduler.TimeUnit);
                                     }
                                     reschedule.AdvanceSoftLogicLateFinish(newFinish);
@@ -362,9 +362,9 @@ namespace ZalriTra.Caldavio {
             var result = base.GetLatestFinish(scheduler);
             if (!IsForward) {
                 if (SoftLogicLateFinish.HasValue) {
-                    var newEarlyStart = scheduler.TimeRange.ConvDate2Index(SoftLogicLateFinish.Value);
-                    if (newEarlyStart < result && result != null) {
-                        result = newEarlyStart;
+                    var newLateFinish = scheduler.TimeRange.ConvDate2Index(SoftLogicLateFinish.Value);
+                    if (newLateFinish < result && result != null) {
+                        result = newLateFinish;
                     }
                 }
             }
